@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 
-namespace BRIVAZA
+namespace OSInteraction
 {
 
     // Client to WSA: Request for warranty information

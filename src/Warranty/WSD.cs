@@ -10,7 +10,8 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 using Microsoft.Win32;
 using OSInteraction;
-using HP.SupportFramework.Common.Utilities;
+using static OSInteraction.OSInteraction;
+using IXVEVO.SupportFramework.Common.Utilities;
 
 namespace BRIVAZA
 {

@@ -1,5 +1,5 @@
 using System;
-using HP.SupportFramework.Common.Utilities;
+using IXVEVO.SupportFramework.Common.Utilities;
 
 namespace BRIVAZA
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Management;
 using Microsoft.Win32;
-using CommonUtilities = HP.SupportFramework.Common.Utilities;
+using CommonUtilities = IXVEVO.SupportFramework.Common.Utilities;
 using System.Globalization;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -49,7 +49,7 @@ namespace BRIVAZA
                 _currentLocation = UserLocation;
                 if (CommonUtilities.DebugLog.IsDebug)
                 {
-                    HP.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("CurrentLocation: " + _currentLocation, CommonUtilities.DebugLog.IndentType.None);
+                    IXVEVO.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("CurrentLocation: " + _currentLocation, CommonUtilities.DebugLog.IndentType.None);
                 }
                 return _currentLocation;
             }
@@ -821,7 +821,7 @@ namespace BRIVAZA
             try
             {
                 //Find the root of the system drive
-                string driveroot = System.IO.Path.GetPathRoot(System.Environment.SystemDirectory);
+                string driveroot = System.IO.Path.GetPathRoot(System.Environment.SystemDirectory + System.IO.Path.DirectorySeparatorChar);
                 using (FileStream stream = File.OpenRead(driveroot + file))
                 {
                     if (CommonUtilities.DebugLog.IsDebug) CommonUtilities.DebugLog.LogDebugMessage("Found reset file", CommonUtilities.DebugLog.IndentType.None);
@@ -1216,7 +1216,7 @@ namespace BRIVAZA
         {
             get
             {
-                return (File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + "\\windows\\syswow64\\notepad.exe"));
+                return (File.Exists(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) + "\\windows\\syswow64\\notepad.exe"));
             }
         }
 
