@@ -52,7 +52,7 @@ namespace BRIVAZA
                 }
                 string sn = string.Empty;
 
-                if (deviceKey.GetSubKeyNames().Contains(_sn))
+                if (deviceKey.GetSubKeyNames().Contains(_sn, StringComparer.OrdinalIgnoreCase))
                     sn = _sn;
                 if (sn != string.Empty)
                 {
