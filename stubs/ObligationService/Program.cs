@@ -56,17 +56,16 @@ namespace ObligationService
             }
         }
 
+        // request: {"ClientId":..,"Devices":[{"SerialNumber":..,"ProductNumber":..,"CountryCode":..}]}
         class Request
         {
-            public string ClientId;
-            public List<Device> Devices;
+            public List<Device> Devices { get; set; }
         }
 
         class Device
         {
-            public string SerialNumber;
-            public string ProductNumber;
-            public string CountryCode;
+            public string SerialNumber { get; set; }
+            public string ProductNumber { get; set; }
         }
 
         static string Answer(string request, string[] data)
