@@ -96,7 +96,7 @@ namespace BRIVAZA
             for (int i = 0; i < testSNs.Count; i++)
             {
                 string[] SNs = ((string)testSNs[i]).Split(' ');
-                if (SNs != null && SNs.Length > 0)
+                if (SNs != null && SNs.Length > 1)
                 {
                     string serialNum = SNs[0];
                     string productNum = SNs[1];
@@ -514,8 +514,8 @@ namespace BRIVAZA
             {
                 if (DebugLog.IsDebug) DebugLog.LogDebugMessage("Invalid WSD: " + strWSD);
                 lastCheck = "2";
-                Utilities.writeHPSF_Registry("HPEWS_Status", "0", "");
-                Utilities.writeHPSF_Registry("WSD_Source", "0", "");
+                Utilities.writeHPSF_Registry("HPEWS_Status", "0", sn);
+                Utilities.writeHPSF_Registry("WSD_Source", "0", sn);
             }
             Utilities.writeHPSF_Registry("MsgCodes", osReply.MessageCodesCSV, sn);
             Utilities.writeHPSF_Registry("User_Check_Date", Utilities.getCurrentDate(), sn);

@@ -61,7 +61,7 @@ namespace BRIVAZA.Tests
         public void CheckAListWritesEachDevice()
         {
             pc.OptIn();
-            File.WriteAllLines(pc.File("list.txt"), new[] { "CND1111111 AAA111", "", "CND3333333 BBB222", "NOSUCH0001 CCC333" });
+            File.WriteAllLines(pc.File("list.txt"), new[] { "CND1111111 AAA111", "", "CND3333333 BBB222", "NOSUCH0001 CCC333", "CND4444444" });
 
             pc.Run("/f", pc.File("list.txt"));
 
@@ -70,6 +70,8 @@ namespace BRIVAZA.Tests
             Assert.Equal("FR", pc.Get(Machine.Warranty + @"\CND3333333", "Countries"));
             Assert.Equal("200", pc.Get(Machine.Warranty + @"\NOSUCH0001", "MsgCodes"));
             Assert.Null(pc.Get(Machine.Warranty + @"\NOSUCH0001", "WSD"));
+            Assert.Equal("0", pc.Get(Machine.Warranty + @"\NOSUCH0001", "HPEWS_Status"));
+            Assert.Null(pc.Get(Machine.Warranty, "HPEWS_Status"));
             Assert.Single(server.IisLines("NOSUCH0001"));
         }
 
