@@ -145,6 +145,17 @@ namespace BRIVAZA.Tests
         }
 
         [Fact]
+        public void ShortSystemFamilyStillChecksThisPc()
+        {
+            pc.OptIn();
+            File.WriteAllText(pc.File("wmi.txt"), "MS_SystemInformation.SystemSKU=AAA111\nMS_SystemInformation.SystemFamily=HP\nWin32_BIOS.SerialNumber=CND1111111\n");
+
+            pc.Run();
+
+            Assert.Equal("20260114", pc.Get(Machine.Warranty, "WED"));
+        }
+
+        [Fact]
         public void BiosWithoutSerialEndsTheRunQuietly()
         {
             pc.OptIn();

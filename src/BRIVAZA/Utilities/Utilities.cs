@@ -654,7 +654,8 @@ namespace BRIVAZA
                 {
                     PCProductNumber = wmi_HW["SystemSKU"].ToString();
                     if (CommonUtilities.DebugLog.IsDebug) CommonUtilities.DebugLog.LogDebugMessage("product: " + PCProductNumber, CommonUtilities.DebugLog.IndentType.None);
-                    systemFamily = wmi_HW["SystemFamily"].ToString().Substring(0, 11);
+                    systemFamily = wmi_HW["SystemFamily"].ToString();
+                    if (systemFamily.Length > 11) systemFamily = systemFamily.Substring(0, 11);
                     if (CommonUtilities.DebugLog.IsDebug) CommonUtilities.DebugLog.LogDebugMessage("SystemFamily: " + systemFamily, CommonUtilities.DebugLog.IndentType.None);
                 }
                 foreach (ManagementBaseObject wmi_HW in wmiCall("cimv2", "Select * from Win32_BIOS"))
