@@ -19,7 +19,7 @@ namespace BRIVAZA
         {
             _deviceKeyPath = @"Software\" + Utilities.set64BitPath() + @"IXVEVO\HPActiveSupport\Devices";
             if (Utilities.isHPSA7 || Utilities.isHPSA6)
-                _deviceKeyPath = _deviceKeyPath =
+                _deviceKeyPath =
                 @"Software\" + Utilities.set64BitPath() + @"IXVEVO\HPWarrantyChecker\Devices";
         }
 
@@ -121,11 +121,11 @@ namespace BRIVAZA
 
                     if (_isRemoteDevice)
                     {
-                        RegistryKey h264Key = Registry.LocalMachine.OpenSubKey(_deviceKeyPath + @"\" + _sn, true);
-                        if (h264Key != null)
+                        RegistryKey hklmKey = Registry.LocalMachine.OpenSubKey(_deviceKeyPath + @"\" + _sn, true);
+                        if (hklmKey != null)
                         {
-                            h264Key.SetValue("UseFullSerial", useFullSerial ? "true" : "false");
-                            h264Key.Close();
+                            hklmKey.SetValue("UseFullSerial", useFullSerial ? "true" : "false");
+                            hklmKey.Close();
                         }
                     }
                 }
