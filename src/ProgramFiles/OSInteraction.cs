@@ -208,7 +208,7 @@ namespace OSInteraction
                                 }
                             }
                         }
-                        bool noServiceObligations = false;
+                        bool sortedByProductCode = false;
                         if (o.ServiceProductTypeCodesList.Count > 0)
                         {
                             foreach (string serviceProductCode in o.ServiceProductTypeCodesList)
@@ -235,10 +235,10 @@ namespace OSInteraction
                         }
                         if (isSoftwareCarepack | isHarwareCarepack | isWarranty)
                         {
-                            noServiceObligations = true;
+                            sortedByProductCode = true;
                         }
                         // determine whether the obligation is warranty, hw or sw care pack
-                        if (!noServiceObligations)
+                        if (!sortedByProductCode)
                         {
                             if (o.ServiceObligationTypeCode == "W")
                             {
