@@ -660,7 +660,7 @@ namespace BRIVAZA
                 }
                 foreach (ManagementBaseObject wmi_HW in wmiCall("cimv2", "Select * from Win32_BIOS"))
                 {
-                    PCSerialNumber = ((ManagementObject)wmi_HW)["SerialNumber"].ToString();
+                    PCSerialNumber = wmi_HW["SerialNumber"].ToString();
                     if (CommonUtilities.DebugLog.IsDebug) CommonUtilities.DebugLog.LogDebugMessage("serial: " + PCSerialNumber, CommonUtilities.DebugLog.IndentType.None);
                 }
             }
@@ -903,7 +903,7 @@ namespace BRIVAZA
             string data = defaultNonWarrantyDate; //set it to default result
             try
             {
-                Object value = null;
+                string value = null;
                 byte[] bytes = (byte[])Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\OOBE\Stats", false).GetValue("EndTimeStamp");
                 byte[] value1 = { bytes[0], bytes[1] };
                 byte[] value2 = { bytes[2], bytes[3] };
@@ -916,7 +916,7 @@ namespace BRIVAZA
 
                 if (value != null)
                 {
-                    data = value.ToString();
+                    data = value;
                     if (CommonUtilities.DebugLog.IsDebug) CommonUtilities.DebugLog.LogDebugMessage("Win8BoD from Common = " + data, CommonUtilities.DebugLog.IndentType.None);
                     if (data != "" &&
                         new HPSFDate().isValidDate(data))
@@ -966,10 +966,10 @@ namespace BRIVAZA
                 sw.Write(text);
                 sw.Close();
                 //Checks if we have created the file that we want to otherwise wait until we have 
-                DateTime prestart = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                DateTime prestart = DateTime.Now;
                 while (!File.Exists(fileLocation))
                 {
-                    if (Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US")).Subtract(prestart).Seconds > 5)
+                    if (DateTime.Now.Subtract(prestart).Seconds > 5)
                     {
                         break;
                     }
@@ -1004,7 +1004,7 @@ namespace BRIVAZA
                 // Determines number of days since the last check.
                 HPSFDate h = new HPSFDate();
                 h.setDate(s);
-                return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US")).Subtract(h.getDate()).Days;
+                return DateTime.Now.Subtract(h.getDate()).Days;
             }
             else
             {
@@ -1240,7 +1240,7 @@ namespace BRIVAZA
 
         public static string getCurrentDate()
         {
-            return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US")).ToString("yyyyMMdd", new System.Globalization.CultureInfo("en-US"));
+            return DateTime.Now.ToString("yyyyMMdd", new System.Globalization.CultureInfo("en-US"));
         }
 
         public static DateTimeFormatInfo normDate = new System.Globalization.CultureInfo("en-US").DateTimeFormat;
@@ -1347,7 +1347,7 @@ namespace BRIVAZA
             if (expiration == null) return 0;
 
             DateTime date = convertToDate(expiration);
-            return Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US")).Subtract(date).Days;
+            return DateTime.Now.Subtract(date).Days;
         }
 
     }
