@@ -1318,7 +1318,7 @@ namespace BRIVAZA
                     if (!String.IsNullOrEmpty(result))
                     {
                         // If the result is an empty list, this usually means no warranty info
-                        if (result.ToLower() == "00000000")
+                        if (result.ToLower() == defaultNonWarrantyDate)
                         {
                             return String.Empty;
                         }
