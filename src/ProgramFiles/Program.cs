@@ -25,7 +25,7 @@ namespace BRIVAZA
             IXVEVO.SupportFramework.Common.Utilities.DebugLog.Init(System.Windows.Forms.Application.ProductName, false, false);
             if (IXVEVO.SupportFramework.Common.Utilities.DebugLog.IsDebug)
             {
-                IXVEVO.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("============Begin " + System.Windows.Forms.Application.ProductName + " v" + System.Windows.Forms.Application.ProductVersion.ToString() + "============",
+                IXVEVO.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("============Begin " + System.Windows.Forms.Application.ProductName + " v" + System.Windows.Forms.Application.ProductVersion + "============",
                 IXVEVO.SupportFramework.Common.Utilities.DebugLog.IndentType.None);
             }
             // clean up files

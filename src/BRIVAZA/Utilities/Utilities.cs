@@ -49,7 +49,7 @@ namespace BRIVAZA
                 _currentLocation = UserLocation;
                 if (CommonUtilities.DebugLog.IsDebug)
                 {
-                    IXVEVO.SupportFramework.Common.Utilities.DebugLog.LogDebugMessage("CurrentLocation: " + _currentLocation, CommonUtilities.DebugLog.IndentType.None);
+                    CommonUtilities.DebugLog.LogDebugMessage("CurrentLocation: " + _currentLocation, CommonUtilities.DebugLog.IndentType.None);
                 }
                 return _currentLocation;
             }
